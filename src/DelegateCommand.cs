@@ -13,7 +13,7 @@ namespace DeviceConnectionManagement
         private Action<object> executeAction;
         private bool canExecuteCache;
 
-        public DelegateCommand(Action<object> executeAction, Func<object, bool> canExecute)
+        public DelegateCommand(Action<object> executeAction, Func<object, bool> canExecute = null)
         {
             this.executeAction = executeAction;
             this.canExecute = canExecute;

@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Input;
 using ZalrevelUserControlsPublic.Startup.DeviceSetup;
 using ZalrevelUserControlsPublic.Tools;
-using ZalrevelUserControlsPublic.Tools.Watchdog;
 using Lleap.EventHub.Handler.Services.LleapEventHubHandler;
 using Lleap.Ui.Base.Resources.Life;
 

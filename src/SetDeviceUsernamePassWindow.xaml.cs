@@ -84,5 +84,11 @@ namespace DeviceConnectionManagement
                 }
             }
         }
+
+        private void LocalClickEventHandler(object sender, RoutedEventArgs e)
+        {
+            // The buttons' commands do the work; the username box gets the focus for the next device.
+            UserBox.Focus();
+        }
     }
 }
