@@ -9,11 +9,9 @@ using Lleap.EventHub.Handler.Services.LleapEventHubHandler;
 
 namespace Lleap.Ui.Base.Bases.Windows
 {
-    /// <summary>A window that knows the event service of the program it belongs to.</summary>
+    /// <summary>A window of the program, given its event service.</summary>
     public class LleapBaseWindow : Window
     {
-        public LleapEventHubHandlerService EventHubHandlerService { get; }
-
         // The XAML compiler needs a default constructor for a named root element.
         public LleapBaseWindow() : this(null)
         {
@@ -21,7 +19,6 @@ namespace Lleap.Ui.Base.Bases.Windows
 
         public LleapBaseWindow(LleapEventHubHandlerService eventHubHandlerService)
         {
-            EventHubHandlerService = eventHubHandlerService;
         }
     }
 }

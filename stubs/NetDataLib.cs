@@ -11,7 +11,7 @@ namespace NetDataLib
     {
         private static readonly ClientWarningManager _manager = new ClientWarningManager();
 
-        public bool ShowWarnings { get; private set; }
+        private bool _showWarnings;
 
         public static ClientWarningManager get()
         {
@@ -20,7 +20,7 @@ namespace NetDataLib
 
         public void initialize(bool showWarnings)
         {
-            ShowWarnings = showWarnings;
+            _showWarnings = showWarnings;
         }
     }
 
