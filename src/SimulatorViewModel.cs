@@ -187,7 +187,6 @@ namespace DeviceConnectionManagement
                     _toolInUse = status?.InUse == true,
                     _lastStatusCheck = DateTime.Now
                 };
-                _toolInUse = answer._toolInUse;
                 IsContacting = false;
                 callback(answer);
             });
