@@ -11,7 +11,6 @@ namespace DeviceConnectionManagement
     {
         private Func<object, bool> canExecute;
         private Action<object> executeAction;
-        private bool canExecuteCache;
 
         public DelegateCommand(Action<object> executeAction, Func<object, bool> canExecute = null)
         {
@@ -26,23 +25,12 @@ namespace DeviceConnectionManagement
                 return true;
             }
 
-            var temp = this.canExecute(parameter);
-
-            // Raises CanExecuteChanged only when the result differs from the last call, so an
-            // unchanged answer does not trigger another query.
-            if (canExecuteCache != temp)
-            {
-                canExecuteCache = temp;
-                if (this.CanExecuteChanged != null)
-                {
-                    this.CanExecuteChanged(this, new EventArgs());
-                }
-            }
-
-            return canExecuteCache;
+            return this.canExecute(parameter);
         }
 
-        public event EventHandler CanExecuteChanged;
+        // Never raised: a raise makes every bound control query again, and controls whose
+        // parameters give different answers would then requery one another without end.
+        public event EventHandler CanExecuteChanged { add { } remove { } }
 
         public void Execute(object parameter)
         {

@@ -155,11 +155,13 @@ namespace DeviceConnectionManagement
         public ICommand CloseCommand => new DelegateCommand((o) =>
         {
             if (CloseRequest != null) {
-                // Discovery is stopped only when someone listens for the close request. The timers
-                // keep running.
+                // Discovery and both timers are stopped only when someone listens for the close
+                // request.
                 if (_discoveryManager != null) {
                     _discoveryManager.Stop();
                 }
+                _tickTimer.Stop();
+                _errorTickTimer.Stop();
                 CloseRequest.Invoke();
             }
         });
@@ -531,8 +533,8 @@ namespace DeviceConnectionManagement
         private void CheckDirtyDevices()
         {
             // Nothing is checked while any connected device is moving, so no status contact or
-            // automatic move competes with a move in progress. Returning early also skips
-            // re-enabling the tick timer below.
+            // automatic move competes with a move in progress. Returning early still re-enables
+            // the tick timer, so the network list keeps refreshing.
             lock (DevicesConnected)
             {
                 foreach (var d in DevicesConnected)
@@ -541,6 +543,8 @@ namespace DeviceConnectionManagement
                     {
                         if (d.IsMoving)
                         {
+                            if (_tickTimer != null)
+                                _tickTimer.Enabled = true;
                             return;
                         }
                     }
@@ -616,10 +620,9 @@ namespace DeviceConnectionManagement
                                     }
                                     else
                                     {
-                                        // Reachable only when the status check failed, yet it
-                                        // tests for no failure, so as written the dirty flag is
-                                        // not cleared here.
-                                        if (item.Simulator == null && item.LLEAPClient == null && !sim.IsFailed)
+                                        // A BLE-only device has no address to retry, so its
+                                        // failed status check clears the dirty flag.
+                                        if (item.Simulator == null && item.LLEAPClient == null)
                                         {
                                             //obviously no errors from BLE device
                                             item.IsDirty = false;
@@ -673,10 +676,11 @@ namespace DeviceConnectionManagement
                                                                     _errorIgnoreFlag = true; //swallow error while retrying
                                                                     item.IsFailed = false;
                                                                     // Each retry goes through Connect, which resets the
-                                                                    // ignore flag, so the flag is set again before every
+                                                                    // ignore flag, so the flag is set again after every
                                                                     // attempt to keep the error window closed while
                                                                     // retrying.
                                                                     Connect(item, NetworkChoice.NetworkName, item.EnterpriseUsername, item.EnterprisePassword);
+                                                                    _errorIgnoreFlag = true;
                                                                     if (!item.IsFailed)
                                                                         break;
                                                                     System.Threading.Thread.Sleep(2000);
@@ -942,6 +946,7 @@ namespace DeviceConnectionManagement
                             if (noError && !moving)
                             {
                                 _connectionErrorWindow.Close();
+                                _connectionErrorWindow = null;
                             }
                             else if (moving)
                             {
@@ -997,12 +1002,13 @@ namespace DeviceConnectionManagement
                                     }
                                 }
                             }
-                            // Removed outside the enumeration so the collection is not changed
-                            // while it is being read.
-                            foreach (var device in removeList)
-                            {
-                                DevicesConnected.Remove(device);
-                            }
+                            // Removed outside the enumeration, but under the list's lock, so the
+                            // collection is not changed while it is being read.
+                            lock (DevicesConnected)
+                                foreach (var device in removeList)
+                                {
+                                    DevicesConnected.Remove(device);
+                                }
                         }
                         catch (Exception e)
                         {

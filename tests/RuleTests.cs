@@ -19,19 +19,22 @@ public class RuleTests
     }
 
     [Fact]
-    public void DelegateCommandRaisesCanExecuteChangedOnlyWhenTheAnswerChanges()
+    public void DelegateCommandAnswersControlsWithDifferentParametersWithoutRequerying()
     {
-        var enabled = true;
         var raised = 0;
-        var command = new DelegateCommand(o => { }, o => enabled);
-        command.CanExecuteChanged += (sender, e) => raised++;
-        command.CanExecute(null);
-        command.CanExecute(null);
-        Assert.Equal(1, raised);
-        enabled = false;
-        Assert.False(command.CanExecute(null));
-        command.CanExecute(null);
-        Assert.Equal(2, raised);
+        var command = new DelegateCommand(o => { }, o => (bool)o);
+        // Each raise makes both bound controls query again, as WPF does; stops after ten.
+        command.CanExecuteChanged += (sender, e) =>
+        {
+            if (++raised < 10)
+            {
+                command.CanExecute(true);
+                command.CanExecute(false);
+            }
+        };
+        Assert.True(command.CanExecute(true));
+        Assert.False(command.CanExecute(false));
+        Assert.Equal(0, raised);
     }
 
     [Fact]
