@@ -1001,14 +1001,13 @@ namespace DeviceConnectionManagement
                                         removeList.Add(device);
                                     }
                                 }
-                            }
-                            // Removed outside the enumeration, but under the list's lock, so the
-                            // collection is not changed while it is being read.
-                            lock (DevicesConnected)
+                                // Removed after the enumeration, under the same lock, so the
+                                // collection is not changed while it is being read.
                                 foreach (var device in removeList)
                                 {
                                     DevicesConnected.Remove(device);
                                 }
+                            }
                         }
                         catch (Exception e)
                         {
