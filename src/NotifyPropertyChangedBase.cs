@@ -29,9 +29,7 @@ namespace DeviceConnectionManagement
         public static string GetPropertyName<T>(Expression<Func<T>> property)
         {
             // Throws InvalidCastException if the body is not a member access, e.g. () => x + 1.
-            var lambda = (LambdaExpression) property;
-
-            var memberExpression = (MemberExpression) lambda.Body;
+            var memberExpression = (MemberExpression) property.Body;
 
             // A lambda naming a field passes the cast but fails here with ArgumentException.
             var propertyInfo = memberExpression.Member as PropertyInfo;
