@@ -101,18 +101,18 @@ namespace DeviceConnectionManagement
                     // Order matters: save the password, keep the previous device, then move, so
                     // the copy below sees the saved values.
                     _passwordUpdater();
-                    var temp = Device;
+                    var previousDevice = Device;
                     DeviceIndex = DeviceIndex + 1;
                     // A blank username on the next device inherits both the previous login and
                     // password; a device already filled in keeps its own.
                     if (Device.Username == "")
                     {
-                        Device.Username = temp.Username;
-                        Device.Password = temp.Password;
+                        Device.Username = previousDevice.Username;
+                        Device.Password = previousDevice.Password;
                         // Raised again because Device was changed in place and the username
                         // binding must refresh.
                         NotifyPropertyChanged(() => Device);
-                        _passwordSetter(temp.Password);
+                        _passwordSetter(previousDevice.Password);
                     }
                     return;
                 }
