@@ -48,7 +48,6 @@ namespace DeviceConnectionManagement
                 void LocalExecuteAction(object o)
                 {
                     _closeRequester(false);
-                    return;
                 }
 
                 bool LocalCanExecute(object o)
@@ -80,7 +79,6 @@ namespace DeviceConnectionManagement
                         _passwordUpdater();
                         DeviceIndex = DeviceIndex - 1; 
                     }
-                    return;
                 }
 
                 bool LocalCanExecute(object o)
@@ -114,7 +112,6 @@ namespace DeviceConnectionManagement
                         NotifyPropertyChanged(() => Device);
                         _passwordSetter(previousDevice.Password);
                     }
-                    return;
                 }
 
                 bool LocalCanExecute(object o)
@@ -135,7 +132,6 @@ namespace DeviceConnectionManagement
                     // Captures the last device's password before closing with a result of true.
                     _passwordUpdater();
                     _closeRequester(true);
-                    return;
                 }
 
                 bool LocalCanExecute(object o)

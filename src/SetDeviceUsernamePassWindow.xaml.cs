@@ -44,15 +44,12 @@ namespace DeviceConnectionManagement
 
 
                     }));
-                    return;
                 },
                 () => {
                     (DataContext as SetDeviceUsernamePassViewModel).Device.Password = this.PasswordBox1.Password;
-                    return;
                 },
                 str => {
                     this.PasswordBox1.Password = str;
-                    return;
                 }
             );
             // Set after the view model exists; the password callbacks read the view model back
